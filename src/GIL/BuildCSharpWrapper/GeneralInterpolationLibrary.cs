@@ -56,6 +56,15 @@ public class GeneralInterpolationLibrary : IDisposable
     private static extern int melviren_gil_interpolator_get_independent_data(IntPtr interpolator, double[,] data);
     #endregion
     
+    /// <summary>
+    /// Loads the native library from GIL.DllPath for this assembly's DllImports of GIL.DllWindows.
+    /// </summary>
+    static GeneralInterpolationLibrary()
+    {
+        NativeLibrary.SetDllImportResolver(typeof(GeneralInterpolationLibrary).Assembly,
+            (name, assembly, searchPath) => name == GIL.DllWindows ? PInvokeUtility.LoadLibrary(GIL.DllPath) : IntPtr.Zero);
+    }
+
     public GeneralInterpolationLibrary()
     {
         _gil = melviren_gil_interpolator_new();
@@ -113,7 +122,7 @@ public class GeneralInterpolationLibrary : IDisposable
 
         var result = new double[gilQuery.RowCount, DependentNames.Count()];
         
-        melviren_gil_interpolator_multiple_query(_gil, finalquery.GetQueryData(finalquery.QueryNames), finalquery.RowCount, finalquery.ColumnCount, result);
+        melviren_gil_interpolator_multiple_query(_gil, finalquery.GetQueryData(IndependentNames), finalquery.RowCount, finalquery.ColumnCount, result);
 
         return result;
     }

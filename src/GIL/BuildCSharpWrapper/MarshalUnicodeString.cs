@@ -39,7 +39,7 @@ public class MarshalUnicodeString : IDisposable
     /// </summary>
     public string TransformByteArrayToUTF8()
     {
-        return MarshalUtility.PtrToStringUTF8(_addrPinnedIntPtr);
+        return MarshalUtility.PtrToStringUTF8(Marshal.ReadIntPtr(_addrPinnedIntPtr));
     }
     
     /// <summary>
@@ -48,7 +48,7 @@ public class MarshalUnicodeString : IDisposable
     /// </summary>
     public string TransformByteArrayToString()
     {
-        return MarshalUtility.PtrToString(_addrPinnedIntPtr);
+        return MarshalUtility.PtrToString(Marshal.ReadIntPtr(_addrPinnedIntPtr));
     }
 
     public void Dispose()

@@ -60,24 +60,24 @@ public static class PInvokeUtility
     
     static class LinuxPInvokeMethods
     {
-        [DllImport("libdl.so", EntryPoint="dlopen")]
+        [DllImport("libdl.so.2", EntryPoint="dlopen")]
         internal static extern IntPtr dlopen(
             string fileName,
             int flags
         );
         
-        [DllImport("libdl.so", EntryPoint="dlsym")]
+        [DllImport("libdl.so.2", EntryPoint="dlsym")]
         internal static extern IntPtr dlsym(
             IntPtr handle,
             string symbol
         );
         
-        [DllImport("libdl.so", EntryPoint="dlclose")]
+        [DllImport("libdl.so.2", EntryPoint="dlclose")]
         internal static extern int dlclose(
             IntPtr handle
         );
         
-        [DllImport("libdl.so", EntryPoint="dlerror")]
+        [DllImport("libdl.so.2", EntryPoint="dlerror")]
         internal static extern IntPtr dlerror();
     }
 }

@@ -163,13 +163,9 @@ namespace Melviren.GIL.Interop
             {
                 _nullVariableInstance.Insert(index, item);
             }
-            else if (_isIndependent)
-            {
-                melviren_gil_interpolator_set_independent_data(_gilInstance, _columnIndex, index, new double[] { item }, 1);
-            }
             else
             {
-                melviren_gil_interpolator_set_dependent_data(_gilInstance, _columnIndex, index, new double[] { item }, 1);
+                InsertRange(index, new double[] { item });
             }
         }
 
