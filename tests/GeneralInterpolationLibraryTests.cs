@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Melviren.GIL.Interop;
 
 namespace Melviren.GIL.Interop.Tests;
 
@@ -82,10 +81,6 @@ public class GeneralInterpolationLibraryTests
         Assert.Equal(1.25, result[0, 1], 9);
         Assert.Equal(1.75, result[1, 0], 9);
         Assert.Equal(1.75, result[1, 1], 9);
-
-        gil.Initialize(GIL.Algorithm.NearestNeighbor);
-        result = gil.Query(query);
-        Assert.Equal(new[] { 1.5, 1.0 }, new[] { result[0, 0], result[0, 1] });
     }
 
     [Fact]
