@@ -62,6 +62,9 @@ public class GeneralInterpolationLibraryTests
         gil.GetDependentVariable("b").Data.Add(4.0);
         var rows = Assert.ThrowsAny<Exception>(() => gil.Initialize(GIL.Algorithm.Linear));
         Assert.Equal("The independent data has 5 rows, the dependent data 6", rows.Message);
+        var query = new GeneralInterpolationLibraryQuery();
+        query.AddQueryVariable("x", new[] { 0.5 });
+        Assert.Equal("The interpolator is not initialized", Assert.ThrowsAny<Exception>(() => gil.Query(query)).Message);
     }
 
     [Fact]
@@ -91,12 +94,13 @@ public class GeneralInterpolationLibraryTests
         gil.Initialize(GIL.Algorithm.RadialBasisMAPDL);
         var query = new GeneralInterpolationLibraryQuery();
         query.AddQueryVariable("y", new[] { 0.0, 1.0 });
+        query.AddQueryVariable("z", new[] { 7.0, 7.0 });
 
         var result = gil.Query(query);
 
         Assert.Equal(0.5, result[0, 0], 9);
         Assert.Equal(2.5, result[1, 0], 9);
-        Assert.Equal(new[] { "y" }, query.QueryNames);
+        Assert.Equal(new[] { "y", "z" }, query.QueryNames);
     }
 
     [Fact]
@@ -152,6 +156,10 @@ public class GeneralInterpolationLibraryTests
         }
         reader.TransformByteArrayToUTF8();
         Assert.Equal(names, read);
+
+        using var unwritten = new MarshalUnicodeString();
+        unwritten.GetIntPtrForRead();
+        Assert.Equal(string.Empty, unwritten.TransformByteArrayToUTF8());
     }
 
     [Fact]

@@ -307,7 +307,7 @@ int melviren_gil_interpolator_multiple_query(void* gil, const double* points, in
     if (!g->initialized)
         return fail(g, "The interpolator is not initialized");
     int d = (int)g->scale.size(), n = (int)g->points.size(), m = (int)g->values[0].size();
-    if (num_vars < d)
+    if (num_vars != d)
         return fail(g, "The query has " + std::to_string(num_vars) + " variables, the interpolator " + std::to_string(d));
     for (int q = 0; q < num_points; ++q)
     {

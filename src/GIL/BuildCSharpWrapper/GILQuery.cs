@@ -62,7 +62,7 @@ public class GeneralInterpolationLibraryQuery
     public double[,] GetQueryData(IEnumerable<string> variableOrder)
     {
         var rows = this._queryVariableColl.ElementAt(0).Value.Data.Count;
-        var cols = this._queryVariableColl.Count;
+        var cols = variableOrder.Count();
         double[,] dataQuery = new double[rows, cols];
         
         for (int i = 0; i < rows; i++)

@@ -105,7 +105,7 @@ public class GeneralInterpolationLibrary : IDisposable
 
     public double[,] Query(GeneralInterpolationLibraryQuery gilQuery)
     {
-        var finalquery = IndependentNames.Count() == gilQuery.QueryNames.Count ? gilQuery : new GeneralInterpolationLibraryQuery(gilQuery);
+        var finalquery = IndependentNames.All(gilQuery.QueryNames.Contains) ? gilQuery : new GeneralInterpolationLibraryQuery(gilQuery);
         
         foreach (var var in IndependentNames)
         {
@@ -122,7 +122,10 @@ public class GeneralInterpolationLibrary : IDisposable
 
         var result = new double[gilQuery.RowCount, DependentNames.Count()];
         
-        melviren_gil_interpolator_multiple_query(_gil, finalquery.GetQueryData(IndependentNames), finalquery.RowCount, finalquery.ColumnCount, result);
+        if (GIL.Failed(melviren_gil_interpolator_multiple_query(_gil, finalquery.GetQueryData(IndependentNames), finalquery.RowCount, IndependentNames.Count(), result)))
+        {
+            throw new GILException(_gil);
+        }
 
         return result;
     }

@@ -13,7 +13,7 @@ public static class MarshalUtility
     public static string PtrToStringUTF8(IntPtr utf8Encoding)
     {
         int len = 0;
-        while (Marshal.ReadByte(utf8Encoding, len) != 0) ++len;
+        while (utf8Encoding != IntPtr.Zero && Marshal.ReadByte(utf8Encoding, len) != 0) ++len;
         if (len == 0)
         {
             return string.Empty;
