@@ -8,24 +8,24 @@ namespace Melviren.GIL.Interop
 {
     public class VariableData : IEnumerable<double>
     {
-        [DllImport("melviren_gil.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(GIL.DllWindows, CallingConvention = CallingConvention.Cdecl)]
         static extern int melviren_gil_interpolator_get_independent_data_dim(IntPtr interpolator_, ref int num_vars_, ref int num_points_);
 
-        [DllImport("melviren_gil.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(GIL.DllWindows, CallingConvention = CallingConvention.Cdecl)]
         static extern int melviren_gil_interpolator_set_independent_data(IntPtr interpolator, int column, int row,
                 [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.R8, SizeParamIndex = 4)] double[] data, int dataSize);
 
-        [DllImport("melviren_gil.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(GIL.DllWindows, CallingConvention = CallingConvention.Cdecl)]
         static extern int melviren_gil_interpolator_get_independent_data_value(IntPtr interpolator, int column, int row, ref double value);
 
-        [DllImport("melviren_gil.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(GIL.DllWindows, CallingConvention = CallingConvention.Cdecl)]
         static extern int melviren_gil_interpolator_get_dependent_data_dim(IntPtr interpolator_, ref int num_vars_, ref int num_points_);
 
-        [DllImport("melviren_gil.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(GIL.DllWindows, CallingConvention = CallingConvention.Cdecl)]
         static extern int melviren_gil_interpolator_set_dependent_data(IntPtr interpolator, int column, int row,
                 [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.R8, SizeParamIndex = 4)] double[] data, int dataSize);
 
-        [DllImport("melviren_gil.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(GIL.DllWindows, CallingConvention = CallingConvention.Cdecl)]
         static extern int melviren_gil_interpolator_get_dependent_data_value(IntPtr interpolator, int column, int row, ref double value);
 
         private IntPtr _gilInstance;
