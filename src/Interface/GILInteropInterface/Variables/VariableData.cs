@@ -217,14 +217,7 @@ namespace Melviren.GIL.Interop
                             restData = null;
                             break;
                         }
-                        double[] temp = new double[restDataSize];
-                        for (int j = 0; j < restDataSize; j++)
-                        {
-                            temp[j] = restData[j];
-                        }
-                        restData = new double[restDataSize];
-
-                        temp.CopyTo(restData, 0);
+                        Array.Resize(ref restData, restDataSize);
 
                         break;
                     }
