@@ -11,9 +11,9 @@ public class DependentVariable : IVariable
     internal DependentVariable(IntPtr gilInstance, string name)
     {
         _gilInstance = gilInstance;
-        int numRows = 0, numCols = 0;
-        melviren_gil_interpolator_get_dependent_data_dim(_gilInstance, ref numRows, ref numCols);
-        _columnIdx = numRows;
+        int numVars = 0, numPoints = 0;
+        melviren_gil_interpolator_get_dependent_data_dim(_gilInstance, ref numVars, ref numPoints);
+        _columnIdx = numVars;
         Name = name;
         _variableData = new VariableData(_gilInstance, this);
 

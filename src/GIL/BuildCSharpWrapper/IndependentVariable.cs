@@ -15,9 +15,9 @@ public class IndependentVariable : IVariable
     internal IndependentVariable(IntPtr gilInstance, string name)
     {
         this._gilInstance = gilInstance;
-        int numRows = 0, numCols = 0;
-        melviren_gil_interpolator_get_independent_data_dim(this._gilInstance, ref numRows, ref numCols);
-        this._columnIdx = numRows;
+        int numVars = 0, numPoints = 0;
+        melviren_gil_interpolator_get_independent_data_dim(this._gilInstance, ref numVars, ref numPoints);
+        this._columnIdx = numVars;
         this.Name = name;
         this._variableData = new VariableData(this._gilInstance, this);
 

@@ -27,16 +27,16 @@ public class VariableDataEnumerator : IEnumerator<double>
         _gilInstance = gilInstance;
         _columnIndex = columnIndex;
         _isIndependent = isIndependentVariable;
-        int rows = 0, cols = 0;
+        int numVars = 0, numPoints = 0;
         if (_isIndependent)
         {
-            melviren_gil_interpolator_get_independent_data_dim(_gilInstance, ref rows, ref cols);    
+            melviren_gil_interpolator_get_independent_data_dim(_gilInstance, ref numVars, ref numPoints);    
         }
         else
         {
-            melviren_gil_interpolator_get_dependent_data_dim(_gilInstance, ref rows, ref cols);
+            melviren_gil_interpolator_get_dependent_data_dim(_gilInstance, ref numVars, ref numPoints);
         }
-        _size = cols;
+        _size = numPoints;
     }
     public bool MoveNext()
     {

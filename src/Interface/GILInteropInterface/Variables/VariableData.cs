@@ -43,18 +43,18 @@ namespace Melviren.GIL.Interop
                 _nullVariableInstance = new List<double>();
                 return;
             }
-            int rowCount = 0;
-            int columnCount = 0;
+            int numVars = 0;
+            int numPoints = 0;
 
             if (_isIndependent)
             {
-                melviren_gil_interpolator_get_independent_data_dim(_gilInstance, ref rowCount, ref columnCount);
+                melviren_gil_interpolator_get_independent_data_dim(_gilInstance, ref numVars, ref numPoints);
             }
             else
             {
-                melviren_gil_interpolator_get_dependent_data_dim(_gilInstance, ref rowCount, ref columnCount);
+                melviren_gil_interpolator_get_dependent_data_dim(_gilInstance, ref numVars, ref numPoints);
             }
-            _columnIndex = rowCount;
+            _columnIndex = numVars;
         }
         #region IEnumerable<double> Members
 
