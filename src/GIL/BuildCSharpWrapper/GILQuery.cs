@@ -10,9 +10,9 @@ public class GeneralInterpolationLibraryQuery
 
     public GeneralInterpolationLibraryQuery(GeneralInterpolationLibraryQuery gilQuery)
     {
-        foreach (var var in gilQuery.QueryNames)
+        foreach (var name in gilQuery.QueryNames)
         {
-            AddQueryVariable(var, gilQuery.GetQueryVariable(var).Data);
+            AddQueryVariable(name, gilQuery.GetQueryVariable(name).Data);
         }
     }
 
@@ -54,7 +54,7 @@ public class GeneralInterpolationLibraryQuery
     {
         return _queryVariableColl[variableName];
     }
-    public List<String> QueryNames => _queryVariableColl.Select(var => var.Key).ToList();
+    public List<String> QueryNames => _queryVariableColl.Select(entry => entry.Key).ToList();
 
     /// <summary>
     /// Breaks out the query so that we can pass the contiguous data into the query engine.

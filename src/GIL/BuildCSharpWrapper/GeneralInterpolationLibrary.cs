@@ -107,16 +107,16 @@ public class GeneralInterpolationLibrary : IDisposable
     {
         var finalquery = IndependentNames.All(gilQuery.QueryNames.Contains) ? gilQuery : new GeneralInterpolationLibraryQuery(gilQuery);
         
-        foreach (var var in IndependentNames)
+        foreach (var name in IndependentNames)
         {
-            if (!gilQuery.QueryNames.Contains(var))
+            if (!gilQuery.QueryNames.Contains(name))
             {
                 var data = new List<double>();
                 for (int i = 0; i < gilQuery.RowCount; i++)
                 {
-                    data.Add(GetIndependentVariable(var).Default);
+                    data.Add(GetIndependentVariable(name).Default);
                 }
-                finalquery.AddQueryVariable(var, data);
+                finalquery.AddQueryVariable(name, data);
             }
         }
 
@@ -157,9 +157,9 @@ public class GeneralInterpolationLibrary : IDisposable
 
     public DependentVariable GetDependentVariable(string name)
     {
-        return _dependentVariableColl.FirstOrDefault(var => var.Name == name);
+        return _dependentVariableColl.FirstOrDefault(variable => variable.Name == name);
     }
-    public IEnumerable<String> DependentNames => _dependentVariableColl.Select(var => var.Name).ToList();
+    public IEnumerable<String> DependentNames => _dependentVariableColl.Select(variable => variable.Name).ToList();
     
     #endregion
     
@@ -182,10 +182,10 @@ public class GeneralInterpolationLibrary : IDisposable
 
     public IndependentVariable GetIndependentVariable(string name)
     {
-        return _independentVariableColl.FirstOrDefault(var => var.Name == name);
+        return _independentVariableColl.FirstOrDefault(variable => variable.Name == name);
     }
     
-    public IEnumerable<String> IndependentNames => _independentVariableColl.Select(var => var.Name).ToList();
+    public IEnumerable<String> IndependentNames => _independentVariableColl.Select(variable => variable.Name).ToList();
     
     #endregion
 }
