@@ -27,8 +27,7 @@ public class MarshalUnicodeStringArray: IDisposable
             var utf8Encoding = new UTF8Encoding();
             var bytes = utf8Encoding.GetBytes(_buffer[i] + '\0');
             _gcPinnedPtr[i] = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            var ptr = _gcPinnedPtr[i].AddrOfPinnedObject();
-            _intPtrArr[i] = ptr;
+            _intPtrArr[i] = _gcPinnedPtr[i].AddrOfPinnedObject();
         }
         _pinnedIntPtrArr = GCHandle.Alloc(_intPtrArr, GCHandleType.Pinned);
         _addrPinnedIntPtrArr = _pinnedIntPtrArr.AddrOfPinnedObject();
@@ -43,8 +42,7 @@ public class MarshalUnicodeStringArray: IDisposable
         {
             IntPtr ptrout = IntPtr.Zero;
             _gcPinnedPtr[i] = GCHandle.Alloc( ptrout, GCHandleType.Pinned);
-            var ptr = _gcPinnedPtr[i].AddrOfPinnedObject();
-            _intPtrArr[i] = ptr;
+            _intPtrArr[i] = _gcPinnedPtr[i].AddrOfPinnedObject();
         }
         _pinnedIntPtrArr = GCHandle.Alloc(_intPtrArr, GCHandleType.Pinned);
         _addrPinnedIntPtrArr = _pinnedIntPtrArr.AddrOfPinnedObject();
@@ -55,8 +53,7 @@ public class MarshalUnicodeStringArray: IDisposable
     {
         for (int i = 0; i < _count; ++i)
         {
-            var ptrIn = _intPtrArr[i];
-            _buffer[i] = MarshalUtility.PtrToStringUTF8(ptrIn);
+            _buffer[i] = MarshalUtility.PtrToStringUTF8(_intPtrArr[i]);
         }
     }
     
@@ -64,8 +61,7 @@ public class MarshalUnicodeStringArray: IDisposable
     {
         for (int i = 0; i < _count; ++i)
         {
-            var ptrIn = _intPtrArr[i];
-            _buffer[i] = MarshalUtility.PtrToString(ptrIn);
+            _buffer[i] = MarshalUtility.PtrToString(_intPtrArr[i]);
         }
     }
 
